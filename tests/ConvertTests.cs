@@ -30,11 +30,11 @@ public class ConvertTests
 		return file;
 	}
 
-	static string OldFilter(string use, string name, string value, string condition, string flags)
+	static string OldFilter(string use, string name, string value, string condition, string notContain, string equation, string regex)
 	{
 		return "<Filter Use=\"" + use + "\"><HeaderName>" + name + "</HeaderName><HeaderValue>" + value +
-			"</HeaderValue><Condition>" + condition + "</Condition><NotContainHeader>" + flags +
-			"</NotContainHeader><Equation>" + flags + "</Equation><Regex>" + flags + "</Regex></Filter>\n";
+			"</HeaderValue><Condition>" + condition + "</Condition><NotContainHeader>" + notContain +
+			"</NotContainHeader><Equation>" + equation + "</Equation><Regex>" + regex + "</Regex></Filter>\n";
 	}
 
 	static void ResetAccounts()
@@ -66,12 +66,12 @@ public class ConvertTests
 	{
 		ResetAccounts();
 		string old = "<Filters>\n<NotifyFilter>\n" +
-			OldFilter("True", "From", "山田太郎", "2", "True") +
-			OldFilter("False", "Subject", "sale", "1", "False") +
+			OldFilter("True", "From", "山田太郎", "2", "True", "False", "True") +
+			OldFilter("False", "Subject", "sale", "1", "False", "True", "False") +
 			"</NotifyFilter>\n<NotNotifyFilter>\n" +
-			OldFilter("True", "To", "list@example.com", "3", "False") +
+			OldFilter("True", "To", "list@example.com", "3", "False", "False", "True") +
 			"</NotNotifyFilter>\n<DeleteFilter>\n" +
-			OldFilter("False", "X-Spam", "yes", "0", "True") +
+			OldFilter("False", "X-Spam", "yes", "0", "True", "True", "False") +
 			"</DeleteFilter>\n</Filters>\n";
 		string oldFile = LayAccount("old", old);
 		string newer = "<Filters version=\"1.6\"><NotifyFilter /></Filters>";
@@ -85,10 +85,10 @@ public class ConvertTests
 		doc.Load(oldFile);
 		Assert.Equal("1.6", doc.DocumentElement.GetAttribute("version"));
 		Assert.Equal(2, doc.SelectNodes("/Filters/NotifyFilter/FilterGroup").Count);
-		AssertGroup(doc, "NotifyFilter", "通知フィルタ1", "True", new[] { "From", "山田太郎", "2", "True", "True", "True" });
-		AssertGroup(doc, "NotifyFilter", "通知フィルタ2", "False", new[] { "Subject", "sale", "1", "False", "False", "False" });
-		AssertGroup(doc, "NotNotifyFilter", "非通知フィルタ1", "True", new[] { "To", "list@example.com", "3", "False", "False", "False" });
-		AssertGroup(doc, "DeleteFilter", "削除フィルタ1", "False", new[] { "X-Spam", "yes", "0", "True", "True", "True" });
+		AssertGroup(doc, "NotifyFilter", "通知フィルタ1", "True", new[] { "From", "山田太郎", "2", "True", "False", "True" });
+		AssertGroup(doc, "NotifyFilter", "通知フィルタ2", "False", new[] { "Subject", "sale", "1", "False", "True", "False" });
+		AssertGroup(doc, "NotNotifyFilter", "非通知フィルタ1", "True", new[] { "To", "list@example.com", "3", "False", "False", "True" });
+		AssertGroup(doc, "DeleteFilter", "削除フィルタ1", "False", new[] { "X-Spam", "yes", "0", "True", "True", "False" });
 
 		Assert.Equal(Encoding.Default.GetBytes(newer), File.ReadAllBytes(newFile));
 		Assert.False(File.Exists(newFile + "_BAK"));
@@ -102,7 +102,7 @@ public class ConvertTests
 		TargetInvocationException missing = Assert.Throws<TargetInvocationException>(() => DoConvert());
 		Assert.IsType<DirectoryNotFoundException>(missing.InnerException);
 
-		string bad = "<Filters><NotifyFilter>" + OldFilter("True", "From", "a", "x", "False") + "</NotifyFilter></Filters>";
+		string bad = "<Filters><NotifyFilter>" + OldFilter("True", "From", "a", "x", "False", "False", "False") + "</NotifyFilter></Filters>";
 		string file = LayAccount("bad", bad);
 		TargetInvocationException badCondition = Assert.Throws<TargetInvocationException>(() => DoConvert());
 		Assert.IsType<FormatException>(badCondition.InnerException);
