@@ -9,7 +9,8 @@ using System.Text;
 namespace FilterConverter2
 {
 	/// <summary>
-	/// Mail Check It! Ver1.6向けのFilter.xmlに変換/// </summary>
+	/// Mail Check It! Ver1.6向けのFilter.xmlに変換
+	/// </summary>
 	public class FilterConverter2 : System.Windows.Forms.Form
 	{
 		[STAThread]
