@@ -177,7 +177,7 @@ namespace FilterConverter2
 					// ACCOUNT folder still reports success.
 					if(filterXmlInfo.Exists) {
 						// ファイルがあるなら旧フィルタ情報を解析(保持しているデータを取り出す)
-						ArrayList filtersList = doParse4FileterXML(filterXmlInfo);
+						ArrayList filtersList = doParse4FilterXML(filterXmlInfo);
 						// A null list means the file already carries a version attribute; it is
 						// neither backed up nor rewritten, so running the tool twice leaves
 						// converted files untouched.
@@ -204,7 +204,7 @@ namespace FilterConverter2
 		/// </summary>
 		/// <param name="fileInfo">HeaderFilter管理ファイル</param>
 		/// <returns>各フィルタの情報</returns>
-		private ArrayList doParse4FileterXML(FileInfo fileInfo) {
+		private ArrayList doParse4FilterXML(FileInfo fileInfo) {
 			// XmlTextReader
 			XmlTextReader xmlTextReader = null;
 
